@@ -96,6 +96,8 @@ public readonly partial struct SecretKey : IDisposable
         _handle = handle;
     }
 
+    public void Dispose() => RabeNativeLib.RabeFreeSecKey(_handle);
+
     /// <summary>
     /// Decryption returns a native buffer plus length; the bytes are copied into a managed array
     /// before the native result is released, so the returned array stays valid after the free.
@@ -129,6 +131,8 @@ public readonly partial struct PublicKey : IDisposable
         _handle = handle;
     }
 
+    public void Dispose() => RabeNativeLib.RabeFreePubKey(_handle);
+
     /// <summary>
     /// The message length is passed explicitly because the native side gets a raw byte pointer with
     /// no length of its own; policy is marshalled as a string.
@@ -153,6 +157,8 @@ public readonly partial struct MasterKey : IDisposable
     {
         _handle = handle;
     }
+
+    public void Dispose() => RabeNativeLib.RabeFreeMasterKey(_handle);
 
     /// <summary>
     /// Issues a secret key bound to the given attribute set; the array length is passed alongside
@@ -180,6 +186,8 @@ public readonly partial struct Cipher : IDisposable
     {
         _handle = handle;
     }
+
+    public void Dispose() => RabeNativeLib.RabeFreeCipher(_handle);
 }
 
 public struct Rabe
