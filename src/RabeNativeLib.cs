@@ -140,9 +140,7 @@ public readonly partial struct PublicKey : IDisposable
     public Cipher Encrypt(string policy, byte[] message)
     {
         var cipherTextHandle = RabeNativeLib.RabeEncrypt(this._handle, policy, message, (nuint)message.Length);
-        var cipherText = new Cipher(cipherTextHandle);
-
-        return cipherText;
+        return new Cipher(cipherTextHandle);
     }
 }
 
@@ -168,9 +166,7 @@ public readonly partial struct MasterKey : IDisposable
     {
         var attrLen = (nuint)attrs.Length;
         var secretKeyHandle = RabeNativeLib.RabeGenerateSecKey(this._handle, attrs, attrLen);
-        var secretKey = new SecretKey(secretKeyHandle);
-
-        return secretKey;
+        return new SecretKey(secretKeyHandle);
     }
 
 }
