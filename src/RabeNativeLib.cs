@@ -104,15 +104,15 @@ public readonly partial struct SecretKey : IDisposable
     /// </summary>
     public byte[] Decrypt(Cipher cipher)
     {
-        var resultHandle = RabeNativeLib.RabeDecrypt(cipher.Handle, this._handle);
+        var decryptResult = RabeNativeLib.RabeDecrypt(cipher.Handle, this._handle);
         // The native length is narrowed to int for the managed array; a length above int.MaxValue
         // would not fit.
-        var result = new byte[(int)resultHandle.len.ToUInt32()];
-        Marshal.Copy(resultHandle.buffer, result, 0, result.Length);
+        var result = new byte[(int)decryptResult.len.ToUInt32()];
+        Marshal.Copy(decryptResult.buffer, result, 0, result.Length);
 
         // The whole DecryptResult struct is passed back to the library to release; reading
-        // resultHandle.buffer after this call is not allowed.
-        RabeNativeLib.RabeFreeDecryptResult(resultHandle);
+        // decryptResult.buffer after this call is not allowed.
+        RabeNativeLib.RabeFreeDecryptResult(decryptResult);
 
         return result;
     }
